@@ -24,18 +24,18 @@ namespace RunLogged
 
             try
             {
-                string shellExecuteInputLogFile, shellExuteInputExecutable;
+                string shellExecuteInputLogFile, shellExecuteInputExecutable;
                 // The raw command line is parsed instead of args so the wrapped program gets its
                 // arguments with their quoting and spacing as typed. The log file comes off first,
                 // then the executable.
-                string execuateInputArguments = ParseFirstArgumentReturnRemainingArguments(GetCommandLineArguments(), out shellExecuteInputLogFile);
-                execuateInputArguments = ParseFirstArgumentReturnRemainingArguments(execuateInputArguments, out shellExuteInputExecutable);
+                string shellExecuteInputArguments = ParseFirstArgumentReturnRemainingArguments(GetCommandLineArguments(), out shellExecuteInputLogFile);
+                shellExecuteInputArguments = ParseFirstArgumentReturnRemainingArguments(shellExecuteInputArguments, out shellExecuteInputExecutable);
 
                 // Only the log path loses its quotes, because FileInfo needs a bare path; the
                 // executable keeps them.
                 FileInfo logFileInfo = new FileInfo(RemoveQuotes(shellExecuteInputLogFile));
 
-                return Runner.Execute(shellExuteInputExecutable, execuateInputArguments, logFileInfo);
+                return Runner.Execute(shellExecuteInputExecutable, shellExecuteInputArguments, logFileInfo);
             }
             catch (Exception ex)
             {
