@@ -106,9 +106,9 @@ namespace RunLogged
         /// </summary>
         private static string GetCommandLineArguments()
         {
-            string enclosingLogFile;
+            string ownExecutable;
 
-            return ParseFirstArgumentReturnRemainingArguments(Environment.CommandLine, out enclosingLogFile);
+            return ParseFirstArgumentReturnRemainingArguments(Environment.CommandLine, out ownExecutable);
         }
         #endregion
     }
