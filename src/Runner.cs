@@ -28,7 +28,7 @@ namespace RunLogged
                 Console.WriteLine(string.Format("LogTo File......................: {0}", logFileInfo_p.FullName));
                 Console.ForegroundColor = ConsoleColor.White;
                 Console.BackgroundColor = ConsoleColor.DarkMagenta;
-                Console.WriteLine(string.Format("{0}", beginOutputBlock));
+                Console.WriteLine(beginOutputBlock);
                 
                 ProcessStartInfo processStartInfo = new ProcessStartInfo(toRunExecutable_p, toRunArguments_p);
                 // Redirecting output requires UseShellExecute to be false.
@@ -67,7 +67,7 @@ namespace RunLogged
 
                 Console.ForegroundColor = ConsoleColor.White;
                 Console.BackgroundColor = ConsoleColor.DarkMagenta;
-                Console.WriteLine(string.Format("{0}", endOutputBlock));
+                Console.WriteLine(endOutputBlock);
 
                 Console.ResetColor();
                 Console.ForegroundColor = ConsoleColor.Magenta;
@@ -89,7 +89,7 @@ namespace RunLogged
                 // streams in the same order in both.
                 lock (fileStream)
                 {
-                    Console.WriteLine(string.Format("{0}", newOutput));
+                    Console.WriteLine(newOutput);
                     fileStream.WriteLine(newOutput);
                 }
             }
